@@ -45,10 +45,11 @@ namespace UpdateAppPram
                     XmlNode xn = xmlDoc.SelectSingleNode("resources");
                     XmlNodeList xnl = xn.ChildNodes;
                     // The first element whose CHUJIAN_CHANNEL_ID equals args[0] wins. If none
-                    // match, the fields stay null and the update still runs. Non-element children
-                    // such as comments make the cast throw.
+                    // match, nothing is updated and the error is printed. Comments are skipped.
                     foreach (XmlNode xn1 in xnl)
                     {
+                        if (xn1.NodeType == XmlNodeType.Comment)
+                            continue;
                         XmlElement xe = (XmlElement)xn1;
                         var channelId = xe.GetAttribute("CHUJIAN_CHANNEL_ID");
                         if (args[0] == channelId)
@@ -66,6 +67,8 @@ namespace UpdateAppPram
                             break;
                         }
                     }
+                    if (CHUJIAN_CHANNEL_ID == null)
+                        throw new ArgumentException("ChannelId " + args[0] + " not found in " + strPath);
                     bool isSign = true;
                     if (args.Length > 1)
                     {
@@ -83,6 +86,7 @@ namespace UpdateAppPram
             catch (Exception e)
             {
                 Console.WriteLine("---------------------------Error = " + e.ToString() + " ----------------------------");
+                Environment.ExitCode = 1;
             }
         }
 
@@ -151,6 +155,8 @@ namespace UpdateAppPram
             FileStream fs = new FileStream(strParh4, FileMode.Open, FileAccess.ReadWrite);
             StreamReader sr = new StreamReader(fs);
             strLine = sr.ReadToEnd();
+            fs.Close();
+            sr.Close();
             // Finds the first quoted text inside the "CJOnly{...}" block and replaces every
             // occurrence of it in the whole file with package, not only the one in that block. If
             // no block or quote matches, the search text is empty and string.Replace throws.
@@ -172,8 +178,6 @@ namespace UpdateAppPram
 
             // Undoes any doubling that the unsigned branch adds.
             strLine = strLine.Replace("////", "//");
-            fs.Close();
-            sr.Close();
             // The file is deleted and then recreated so the new, possibly shorter, text doesn't
             // leave old bytes at its end.
             File.Delete(strParh4);
@@ -247,9 +251,11 @@ namespace UpdateAppPram
             XmlNode xn = xmlDoc.SelectSingleNode("resources");
             XmlNodeList xnl = xn.ChildNodes;
             // Only the first child element of resources is read, and break stops after it. A
-            // missing attribute gives an empty path.
+            // missing attribute gives an empty path. Comments are skipped.
             foreach (XmlNode xn1 in xnl)
             {
+                if (xn1.NodeType == XmlNodeType.Comment)
+                    continue;
                 XmlElement xe = (XmlElement)xn1;
                 strParh1 = xe.GetAttribute("strParh1");
                 strParh2 = xe.GetAttribute("strParh2");

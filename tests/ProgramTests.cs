@@ -92,17 +92,20 @@ namespace UpdateAppPram.Tests
             AssertSameBytes(src, "app_icon.png", "ic_launcher_round.png");
         }
 
-        [Fact]
-        public void ChannelRunWithoutPathSettingsPrintsErrorAndChangesNoFile()
+        [Theory]
+        [InlineData("official", "AppParamConfig.xml")]
+        [InlineData("no-such-channel", null)]
+        public void ChannelRunWithoutPathSettingsOrUnknownChannelPrintsErrorAndChangesNoFile(string channel, string missingFile)
         {
             string src = CopyRepo();
-            File.Delete(Path.Combine(src, "AppParamConfig.xml"));
+            if (missingFile != null)
+                File.Delete(Path.Combine(src, missingFile));
             string top = Path.Combine(src, "..");
             Func<string> snapshot = () => string.Join("\n", Directory.GetFiles(top, "*", SearchOption.AllDirectories).Order()
                 .Select(f => f + " " + Convert.ToBase64String(File.ReadAllBytes(f))));
             string before = snapshot();
 
-            Assert.Contains("Error =", Run(src, "official"));
+            Assert.Contains("Error =", Run(src, channel));
             Assert.Equal(before, snapshot());
         }
     }
