@@ -150,11 +150,9 @@ namespace UpdateAppPram
             }
             xds.Save(strParh2);
 
-            string strLine = "";
-
             FileStream fs = new FileStream(strParh4, FileMode.Open, FileAccess.ReadWrite);
             StreamReader sr = new StreamReader(fs);
-            strLine = sr.ReadToEnd();
+            string strLine = sr.ReadToEnd();
             fs.Close();
             sr.Close();
             // Finds the first quoted text inside the "CJOnly{...}" block and replaces every
